@@ -245,10 +245,10 @@ public sealed class SubscriptionManagerV2 : IDisposable
             return;
         }
 
-        // An anchor that fails validation returns false, so Success is reported even when nothing
+        // An anchor that fails validation returns false, so Online is reported even when nothing
         // was applied.
         var isHack = await _licenseV2.ApplyServerAnchorAsync(check);
-        RaiseStatus(isHack ? HeartbeatStatus.AntiRollbackTriggered : HeartbeatStatus.Success);
+        RaiseStatus(isHack ? HeartbeatStatus.AnchorMismatchDetected : HeartbeatStatus.Online);
     }
 
     private void RaiseStatus(HeartbeatStatus s)
