@@ -24,6 +24,12 @@ public sealed class LicenseServiceTests : IDisposable
 
     private LicenseService NewService() => new(_dir, new WindowsDeviceIdentifier(), _config);
 
+    private LicenseServiceV2 NewServiceV2()
+    {
+        var identifier = new WindowsDeviceIdentifier();
+        return new LicenseServiceV2(new LicenseService(_dir, identifier, _config), _dir, identifier, _config);
+    }
+
     private string LicenseFile => Path.Combine(_dir, _config.LicenseFileName);
 
     public void Dispose() => Directory.Delete(_dir, true);
@@ -106,8 +112,7 @@ public sealed class LicenseServiceTests : IDisposable
     [Fact]
     public async Task LicenseV2_WithoutAReadableSidecar_IsTheTrialUnanchored()
     {
-        var identifier = new WindowsDeviceIdentifier();
-        var v2 = new LicenseServiceV2(new LicenseService(_dir, identifier, _config), _dir, identifier, _config);
+        var v2 = NewServiceV2();
 
         var info = await v2.GetCurrentLicenseV2Async();
         Assert.Equal(LicenseType.Trial, info.Inner!.LicenseType);
@@ -122,12 +127,11 @@ public sealed class LicenseServiceTests : IDisposable
     [Fact]
     public async Task ServerAnchor_WithAJwtThatIsNotValidlySigned_IsRefused()
     {
-        var identifier = new WindowsDeviceIdentifier();
-        var v2 = new LicenseServiceV2(new LicenseService(_dir, identifier, _config), _dir, identifier, _config);
+        var v2 = NewServiceV2();
         var now = DateTime.UtcNow;
         string Segment(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var jwt = Segment("{\"alg\":\"RS256\",\"typ\":\"JWT\"}") + "."
-            + Segment($"{{\"sub\":\"{identifier.GetDeviceId()}\",\"productId\":\"TestProduct\",\"startedUtc\":\"{now:O}\",\"expiresUtc\":\"{now.AddDays(30):O}\",\"serverNowUtc\":\"{now:O}\"}}") + "."
+            + Segment($"{{\"sub\":\"{v2.DeviceId}\",\"productId\":\"TestProduct\",\"startedUtc\":\"{now:O}\",\"expiresUtc\":\"{now.AddDays(30):O}\",\"serverNowUtc\":\"{now:O}\"}}") + "."
             + Segment(Convert.ToBase64String(RandomNumberGenerator.GetBytes(256)));
 
         var applied = await v2.ApplyServerAnchorAsync(new TrialCheckResult(now, now.AddDays(30), 30, false, jwt, now));
