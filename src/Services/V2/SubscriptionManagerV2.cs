@@ -120,7 +120,7 @@ public sealed class SubscriptionManagerV2 : IDisposable
             var result = await resp.Content.ReadFromJsonAsync<TrialCheckResult>(ct);
             return result;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or SocketException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or SocketException) && !ct.IsCancellationRequested)
         {
             return null;  // 网络或连接不可用
         }
