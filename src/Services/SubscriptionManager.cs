@@ -561,7 +561,7 @@ namespace Licensing.Services
                 // A crash while writing leaves only the .tmp file damaged. The previous
                 // credentials file stays intact until the move replaces it.
                 await File.WriteAllBytesAsync(tempPath, encrypted);
-                System.IO.File.Move(tempPath, _credentialsFilePath, overwrite: true);
+                File.Move(tempPath, _credentialsFilePath, overwrite: true);
             }
             catch (Exception) { /* Silent fail — worst case, user must re-login next session */ }
         }
@@ -573,11 +573,6 @@ namespace Licensing.Services
         /// NOTE: This is defense-in-depth only. A determined attacker who obtains both credentials and salt
         /// files can derive the same key. True server-side credential validation is recommended.
         /// </summary>
-        /// <remarks>
-        /// This is defense-in-depth only. A determined attacker who has both
-        /// the salt file and derived key can decrypt. True server-side credential
-        /// validation is recommended for higher-security scenarios.
-        /// </remarks>
         private async Task<byte[]> GetOrCreateDerivedKeyAsync()
         {
             // Deriving once per instance avoids running 10,000 PBKDF2 iterations on every load and
@@ -682,7 +677,7 @@ namespace Licensing.Services
         {
             // Try AES-GCM first (new format: nonce + ciphertext + tag)
             // Minimum size: 12 nonce + 16 tag = 28
-            if (encryptedData.Length >= GcmNonceSize + 16)
+            if (encryptedData.Length >= GcmNonceSize + GcmTagSize)
             {
                 try
                 {
@@ -702,7 +697,7 @@ namespace Licensing.Services
 
         private static string DecryptGcm(byte[] encryptedData, byte[] key)
         {
-            if (encryptedData.Length < GcmNonceSize + 16)
+            if (encryptedData.Length < GcmNonceSize + GcmTagSize)
                 throw new CryptographicException("Invalid encrypted data: too short for AES-GCM");
 
             var nonce = new byte[GcmNonceSize];
