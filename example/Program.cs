@@ -26,7 +26,7 @@ var config = new LicenseConfiguration
 using var manager = SubscriptionManagerV2.Create(config.ProductId, dataFolder, deviceIdentifier, config, apiBaseUrl);
 var licenses = manager.V1.LicenseService;
 
-Console.WriteLine($"Device id: {deviceIdentifier.GetDeviceId()}");
+Console.WriteLine($"Device id: {licenses.DeviceId}");
 var license = await licenses.GetCurrentLicenseAsync();
 Console.WriteLine($"Licence: {license.LicenseType}, expires {license.ExpirationDate:u}, trial days left {await licenses.GetTrialDaysRemainingAsync()}");
 Console.WriteLine($"Licence valid: {await manager.EnsureLicenseValidAsync()}");
